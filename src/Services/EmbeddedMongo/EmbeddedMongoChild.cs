@@ -1,0 +1,5 @@
+namespace Landeza.Server.Common.Services.EmbeddedMongo;
+
+public sealed class EmbeddedMongoChild
+{
+}

@@ -1,0 +1,13 @@
+namespace Landeza.Server.Common.Services
+{
+    /// <summary>
+    /// Unknown covers any platform not listed.
+    /// </summary>
+    public enum OSEnum
+    {
+        Unknown,
+        Fedora,
+        Ubuntu,
+        Windows
+    }
+}
