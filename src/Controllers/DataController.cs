@@ -13,6 +13,7 @@ using Microsoft.AspNetCore.OutputCaching;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Landeza.Server.Common.Extensions;
+using Landeza.Server.Common.Filters;
 using Landeza.Server.Common.Models;
 using Landeza.Server.Common.Services;
 using Landeza.Shared;

@@ -2,6 +2,7 @@ using System.ComponentModel.DataAnnotations;
 using ErrorsResource = Landeza.Shared.Resources.ErrorsResource;
 using FieldsNameResource = Landeza.Shared.Resources.FieldsNameResource;
 using Landeza.Server.Common.Extensions;
+using Landeza.Server.Common.Filters;
 using Landeza.Server.Common.Models;
 using Landeza.Server.Common.Services;
 using Landeza.Shared;

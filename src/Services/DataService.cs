@@ -1,9 +1,7 @@
-using Landeza.Server.Common.Models.AppFiles;
 using Landeza.Server.Common.Models.Data;
 using System.Text.Json;
 using Landeza.Server.Common.Models;
 using MongoDB.Entities;
-using Landeza.Server.Common.Models.Instances;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Hosting;
 

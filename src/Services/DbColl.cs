@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 using MongoDB.Driver;
 using MongoDB.Entities;
+using Landeza.Server.Common.Data;
 using Landeza.Server.Common.Models;
 using Landeza.Server.Common.Models.Data;
 using Landeza.Server.Common.Models.User;
@@ -82,9 +83,18 @@ public class DbColl
     /// Saves go to the database chosen by the static type T, not the runtime type, so saving a
     /// subclass through a base-typed variable uses the base type's routing.
     /// </summary>
-    public Task SaveAsync<T>(T entity, CancellationToken cancellation = default) where T : IEntity => DbFor<T>().SaveAsync(entity, cancellation);
+    public Task SaveAsync<T>(T entity, CancellationToken cancellation = default) where T : IEntity => DbFor<T>().SaveAsync(OwnId(entity), cancellation);
 
-    public Task SaveAsync<T>(IEnumerable<T> entities, CancellationToken cancellation = default) where T : IEntity => DbFor<T>().SaveAsync(entities, cancellation);
+    public Task SaveAsync<T>(IEnumerable<T> entities, CancellationToken cancellation = default) where T : IEntity => DbFor<T>().SaveAsync(entities.Select(OwnId).ToList(), cancellation);
+
+    /// <summary>
+    /// A new entity that makes its own IDs gets one from NewId before it is stored.
+    /// </summary>
+    private static T OwnId<T>(T entity) where T : IEntity
+    {
+        if (entity is IOwnId owner && string.IsNullOrEmpty(entity.ID)) entity.ID = owner.NewId();
+        return entity;
+    }
 
     #endregion
     #region Delete

@@ -4,8 +4,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Options;
 using MongoDB.Entities;
 using Landeza.Server.Common.Models.Data;
-using Landeza.Server.Common.Options;
-using Landeza.Server.Common.ResourceFetchStuff;
 using Landeza.Server.Common.Services.EmbeddedMongo;
 using Landeza.Server.Common.Services.ResourceFetching;
 using Landeza.Shared;
@@ -28,7 +26,7 @@ namespace Landeza.Server.Common.Services
         /// The token defaults to CancellationToken.None when the caller passes none.
         /// </summary>
         public ValueTask DeleteOlderLogsThan(
-            LogsModels.LogsFilter logsFilter,
+            Shared.LogsModels.LogsFilter logsFilter,
             CancellationToken ct = new()
         );
     }

@@ -7,6 +7,6 @@ namespace Landeza.Server.Common.Services
         /// </summary>
         string Hash(string password);
 
-        (bool, bool) Check(string hash, string password);
+        (bool IsValid, bool NeedsUpgrade) Check(string hash, string password);
     }
 }

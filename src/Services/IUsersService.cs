@@ -4,7 +4,6 @@ using Microsoft.Extensions.Options;
 using MongoDB.Driver;
 using MongoDB.Entities;
 using Landeza.Server.Common.Models.User;
-using Landeza.Server.Common.Options;
 using Landeza.Shared;
 using Landeza.Shared.User;
 

@@ -6,7 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
-using Landeza.Server.Common.Helpers;
 using Landeza.Server.Common.Resources;
 using Landeza.Shared;
 using Landeza.Shared.Json;

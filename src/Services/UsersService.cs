@@ -71,6 +71,8 @@ public class UsersService(
             {
                 UserName = signUpForm.Username,
                 HashedPassword = hashedPassword,
+                Policies = ["isUser"],
+                CreationDate = DateTime.UtcNow,
             };
 
             // Special admin expection ...
@@ -316,6 +318,7 @@ public class UsersService(
             user.UserName = _localizer["Deleted user"];
             user.DeletionDate = DateTime.UtcNow;
             await _db.SaveAsync(user, cancellationToken);
+            _banGate.Evict(user.ID);
 
             // Notify each Feature's cleanup handler while IDs and names are still intact.
             foreach (IUserRemovedHandler handler in _userRemovedHandlers)
@@ -719,7 +722,7 @@ public class UsersService(
             // Check email address greylisting/verification (optional)
             try
             {
-                SmtpResponse response = await client.VerifyAsync(user.Email, ct);
+                MailboxAddress response = await client.VerifyAsync(user.Email, ct);
                 if (response is null)
                 {
                     return result.Invalidate(ErrUtility.ToCodedError(109037, $"Invalid email of {user.Email}."), 400);
@@ -1040,7 +1043,7 @@ public class UsersService(
 
             userPolicy.SetPolicy(isDowngrade ? PolicyDefaults.User(_appPolicyDefaults) : payload.Limits, payload.Reason);
             userPolicy.PlanKey = isDowngrade ? null : payload.PlanKey;
-            userPolicy.PlanPeriodEnd = isDowngrade ? default : payload.PeriodEnd;
+            userPolicy.PlanPeriodEnd = isDowngrade ? null : payload.PeriodEnd;
             userPolicy.PlanSource = isDowngrade ? null : payload.Source;
             userPolicy.LastTimeUpdated = now;
 

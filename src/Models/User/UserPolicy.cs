@@ -4,7 +4,7 @@ using Landeza.Shared.User;
 namespace Landeza.Server.Common.Models.User;
 
 [Mapster.GenerateMapper]
-public class UserPolicy : Entity
+public partial class UserPolicy : Entity
 {
     //Latest policies set
     public List<string> LatestPolicies { get; set; } = [];

@@ -2,7 +2,6 @@ using System.Formats.Tar;
 using System.IO.Compression;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Landeza.Services;
 
 namespace Landeza.Server.Common.Services.ResourceFetching;
 
