@@ -17,6 +17,7 @@
 # bytes that runs on until the token limit, so the JSON never closes; with it, such output is
 # short JSON, e.g. {"username":"ab","email":null}.
 
+import os
 import random
 import struct
 import sys
@@ -186,6 +187,7 @@ def main():
     header = b"GGUF" + struct.pack("<IQQ", 3, len(specs), len(kvs))
     head = header + b"".join(kvs) + b"".join(infos)
 
+    os.makedirs(os.path.dirname(os.path.abspath(sys.argv[1])), exist_ok=True)
     with open(sys.argv[1], "wb") as f:
         f.write(head)
         f.write(b"\0" * pad(len(head)))

@@ -13,6 +13,7 @@
 # (at id 220, as in the real one) or whisper.cpp aborts the process. Uses the standard library
 # alone and a fixed seed, so every run writes the same bytes.
 
+import os
 import random
 import struct
 import sys
@@ -123,7 +124,8 @@ def tensor_type(name, ne):
 
 
 def tensor_values(rng, name, count):
-    if name.endswith("ln.weight") or name.endswith("ln_post.weight") or name.endswith("_ln.weight"):
+    # Layer-norm gains (attn_ln, mlp_ln, cross_attn_ln, ln_post, decoder.ln) start at one.
+    if name.endswith("ln.weight") or name.endswith("ln_post.weight"):
         return [1.0] * count
     return [rng.uniform(-0.1, 0.1) for _ in range(count)]
 
@@ -159,6 +161,7 @@ def main():
         out += encoded
         out += struct.pack("<%d%s" % (count, "e" if ttype == F16 else "f"), *tensor_values(rng, name, count))
 
+    os.makedirs(os.path.dirname(os.path.abspath(sys.argv[1])), exist_ok=True)
     with open(sys.argv[1], "wb") as f:
         f.write(out)
     return 0

@@ -30,7 +30,4 @@ public class EmbeddedMongoOptions
 
     /// <summary>The --dbpath of the child; created when missing.</summary>
     public string DataDir { get; set; } = Path.Combine("Data", "embedded-mongo-db");
-
-    /// <summary>How long mongod may take to report "Waiting for connections".</summary>
-    public int StartupTimeoutSeconds { get; set; } = 60;
 }
