@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 
 namespace Landeza.Shared.Json;
 
@@ -7,10 +8,10 @@ namespace Landeza.Shared.Json;
 /// </summary>
 public static class LandezaJson
 {
-    public static JsonSerializerOptions Plain { get; } = new(JsonSerializerDefaults.Web);
+    public static JsonSerializerOptions Plain { get; } = new(JsonSerializerDefaults.Web) { TypeInfoResolver = new DefaultJsonTypeInfoResolver() };
 
     /// <summary>
     /// Same as <see cref="Plain"/>, written indented.
     /// </summary>
-    public static JsonSerializerOptions Indented { get; } = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    public static JsonSerializerOptions Indented { get; } = new(JsonSerializerDefaults.Web) { TypeInfoResolver = new DefaultJsonTypeInfoResolver(), WriteIndented = true };
 }
