@@ -35,6 +35,7 @@ public class AccountTests(Mongod mongod) : IAsyncLifetime
     {
         JwtUser signedUp = await factory.SignUp("Alice");
         Assert.Equal("alice", signedUp.Username);
+        Assert.True(Guid.TryParse(signedUp.UserId, out _));
         Assert.Equal(["isUser"], signedUp.Policies);
         Assert.Equal("en", signedUp.Settings.LanguageId);
 

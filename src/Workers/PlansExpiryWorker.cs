@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Landeza.Server.Common.Models.User;
 using Landeza.Server.Common.Services;
@@ -12,39 +11,9 @@ namespace Landeza.Server.Common.Workers
     /// </summary>
     public class PlansExpiryWorker(ILogger<PlansExpiryWorker> logger,
         IServiceScopeFactory scopeFactory) :
-        BackgroundService
+        PeriodicWorker(logger, TimeSpan.FromHours(1))
     {
-        private readonly ILogger<PlansExpiryWorker> _logger = logger;
-
-        //-----------------------------------------------------------
-        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-        {
-            try
-            {
-                bool isFirstRun = true;
-                while (!stoppingToken.IsCancellationRequested)
-                {
-                    if (!isFirstRun)
-                        await Task.Delay(TimeSpan.FromHours(1), stoppingToken);
-                    isFirstRun = false;
-
-                    try
-                    {
-                        await RunPassAsync(stoppingToken);
-                    }
-                    catch (Exception exc) when (exc is not OperationCanceledException)
-                    {
-                        // A failed pass is logged and the next one runs on schedule.
-                        _logger.LogError(exc, "PlansExpiryWorker.RunPassAsync()");
-                    }
-                }
-            }
-            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
-            {
-            }
-        }
-
-        private async Task RunPassAsync(CancellationToken stoppingToken)
+        protected override async Task RunPassAsync(CancellationToken stoppingToken)
         {
             using var scope = scopeFactory.CreateScope();
             DbColl dbColl = scope.ServiceProvider.GetRequiredService<DbColl>();
@@ -62,7 +31,7 @@ namespace Landeza.Server.Common.Workers
                 userPolicy.PlanSource = null;
                 userPolicy.LastTimeUpdated = now;
                 await dbColl.SaveAsync(userPolicy, stoppingToken);
-                _logger.LogInformation($"Plan expired for UserId={userPolicy.ID}");
+                logger.LogInformation($"Plan expired for UserId={userPolicy.ID}");
             }
         }
     }

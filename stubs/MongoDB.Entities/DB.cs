@@ -22,12 +22,6 @@ public class DB
     }
 
     /// <summary>
-    /// Connects to <paramref name="connectionString"/> and wraps the named database.
-    /// </summary>
-    public static DB Create(string connectionString, string databaseName)
-        => new(new MongoClient(connectionString).GetDatabase(databaseName));
-
-    /// <summary>
     /// The wrapped driver database.
     /// </summary>
     public IMongoDatabase Database() => _database;
