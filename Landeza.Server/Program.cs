@@ -21,7 +21,7 @@ builder.Services.AddSerilog((services, logger) => logger
     .ReadFrom.Configuration(configuration)
     .WriteTo.Console()
     .WriteTo.File(new CompactJsonFormatter(), Path.Combine(builder.Environment.ContentRootPath, "Logs", "log-.json"),
-        rollingInterval: RollingInterval.Day, shared: true));
+        rollingInterval: RollingInterval.Day, shared: true), preserveStaticLogger: true);
 
 builder.Services.Configure<AppConfiguration>(configuration.GetSection(nameof(AppConfiguration)));
 builder.Services.Configure<MongoSettings>(configuration.GetSection(nameof(MongoSettings)));
