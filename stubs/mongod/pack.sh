@@ -4,7 +4,6 @@
 # Packs the stand-in as a "mongod archive" that EmbeddedMongoManager can provision and unpack
 # (EmbeddedMongo:ArchiveType "Tgz"). Layout, under one top folder like MongoDB's own archives:
 #   mongodb-stand-in/bin/mongod        shell script: exec node ../mongod.js "$@"
-#   mongodb-stand-in/bin/mongod.cmd    the same for Windows
 #   mongodb-stand-in/mongod.js
 #   mongodb-stand-in/package.json, package-lock.json
 #   mongodb-stand-in/node_modules/     bson and mingo
@@ -41,14 +40,6 @@ dir=$(CDPATH= cd -- "$(dirname -- "$0")/.." && pwd)
 exec "${NODE:-node}" "$dir/mongod.js" "$@"
 SCRIPT
 chmod 755 "$top/bin/mongod"
-
-cat > "$top/bin/mongod.cmd" <<'SCRIPT'
-@echo off
-rem A small stand-in for a MongoDB server for local runs and tests; not MongoDB.
-rem Runs ..\mongod.js with node, passing all arguments through.
-if "%NODE%"=="" (set "NODE=node")
-"%NODE%" "%~dp0..\mongod.js" %*
-SCRIPT
 
 tar -czf "$out" -C "$stage" mongodb-stand-in
 echo "packed $out"
