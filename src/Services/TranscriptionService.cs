@@ -68,7 +68,7 @@ public class TranscriptionService : ITranscriptionService, IDisposable
                 ? builder.WithLanguageDetection()
                 : builder.WithLanguage(lang);
 
-            using var processor = builder.Build();
+            await using var processor = builder.Build();
             var sb = new StringBuilder();
             string? detected = null;
             await foreach (var seg in processor.ProcessAsync(wavStream, ct))
