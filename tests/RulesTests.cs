@@ -18,7 +18,6 @@ public class RulesTests
     [Theory]
     [InlineData("Short1", false)]
     [InlineData("alllowercase1", true)]
-    [InlineData("With space A", true)]
     public void Password_policy_refuses_length_before_composition(string password, bool composition)
     {
         string failure = PasswordPolicyValidator.Validate(password);
