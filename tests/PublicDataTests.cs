@@ -47,4 +47,16 @@ public class PublicDataTests(Mongod mongod) : IAsyncLifetime
         await using LandezaFactory restarted = new(mongod, database: factory.Database);
         Assert.Equal(languages.Count, (await restarted.Db.Languages.ExecuteAsync()).Count);
     }
+
+    [Fact]
+    public async Task Swagger_lists_every_route_in_Development_and_leaves_the_excluded_ones_out_elsewhere()
+    {
+        string development = await factory.CreateClient().GetStringAsync("/swagger/v1/swagger.json");
+        Assert.Contains("/{culture}/PubApi/Audio/Transcribe", development);
+        Assert.Contains("/{culture}/PubApi/User/UpdateUserLimits", development);
+        await using LandezaFactory production = new(mongod, environment: "Production");
+        string described = await production.CreateClient().GetStringAsync("/swagger/v1/swagger.json");
+        Assert.DoesNotContain("/{culture}/PubApi/User/UpdateUserLimits", described);
+        Assert.Contains("/{culture}/PubApi/User/SignUp", described);
+    }
 }

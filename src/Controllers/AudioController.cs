@@ -31,7 +31,7 @@ public class AudioController : ControllerBase
   [HttpPost]
   [Route("/{culture}/PubApi/Audio/Transcribe")]
   public async Task<IActionResult> Transcribe(
-    [FromForm] IFormFile? audio,
+    IFormFile? audio,
     [FromForm] string? language,
     CancellationToken ct = default)
   {
