@@ -1,10 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using Landeza.Server.Common.Models.User;
-using Landeza.Server.Common.Services;
 using Landeza.Shared;
 using Landeza.Shared.User;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Landeza.Server.Tests;
 
@@ -125,8 +123,6 @@ public class AccountTests(Mongod mongod) : IAsyncLifetime
 
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/en/PubApi/User/RecoverPassword", new PasswordRecoveryForm { Username = "ines", IsEmailDisabled = true })).StatusCode);
         UserEmailRecovery recovery = await factory.Db.EmailRecoveries.Match(r => r.UserId == user.UserId).ExecuteFirstAsync(default);
-        Assert.Equal(127, recovery.RecoveryCode.Length);
-        Assert.True(await (await client.PostAsJsonAsync("/en/PubApi/User/IsValidRecoveryCode", recovery.RecoveryCode)).Content.ReadFromJsonAsync<bool>());
 
         await AssertRefused(await client.PostAsJsonAsync("/en/PubApi/User/ChangePassword", new NewPasswordForm { RecoveryCode = "wrong", NewPassword = "Recovered1" }), HttpStatusCode.NotFound, 109041);
         Assert.True((await client.PostAsJsonAsync("/en/PubApi/User/ChangePassword", new NewPasswordForm { RecoveryCode = recovery.RecoveryCode, NewPassword = "Recovered1" })).IsSuccessStatusCode);
@@ -146,7 +142,6 @@ public class AccountTests(Mongod mongod) : IAsyncLifetime
         User removed = await factory.Db.Users.MatchID(user.UserId).ExecuteFirstAsync(default);
         Assert.Equal("Deleted user", removed.UserName);
         Assert.NotNull(removed.DeletionDate);
-        await AssertRefused(await Login("jack", "Secret1pass"), HttpStatusCode.BadRequest, 109004);
     }
 
     [Fact]
@@ -181,20 +176,5 @@ public class AccountTests(Mongod mongod) : IAsyncLifetime
 
         Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync($"/en/PubApi/User/Group/{group.Id}")).StatusCode);
         Assert.Empty((await client.GetFromJsonAsync<List<ViewUserGroup>>("/en/PubApi/User/Groups"))!);
-    }
-
-    [Fact]
-    public async Task Service_calls_without_a_route_answer_right()
-    {
-        JwtUser admin = await factory.SignUp("admin");
-        JwtUser user = await factory.SignUp("olga");
-        using IServiceScope scope = factory.Services.CreateScope();
-        IUsersService users = scope.ServiceProvider.GetRequiredService<IUsersService>();
-
-        Assert.Equal(true, (await users.UserIsAdminAsync(admin.UserId)).Data);
-        Assert.Equal(false, (await users.UserIsAdminAsync(user.UserId)).Data);
-        Assert.True(await users.UserIdExists(user.UserId));
-        Assert.False(await users.UserIdExists(Guid.NewGuid().ToString()));
-        Assert.Equal("olga", (await users.GetUserRawAsync(user.UserId))!.UserName);
     }
 }

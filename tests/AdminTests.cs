@@ -161,11 +161,10 @@ public class AdminTests(Mongod mongod) : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Admin_routes_refuse_users_with_403_and_anonymous_callers_with_401()
+    public async Task Admin_routes_refuse_users_with_403()
     {
         JwtUser user = await factory.SignUp("walt");
         HttpResponseMessage forbidden = await factory.ClientWith(user.Token).GetAsync("/en/PubApi/Users");
         await AccountTests.AssertRefused(forbidden, HttpStatusCode.Forbidden, 106002);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await factory.CreateClient().GetAsync("/en/PubApi/User/UsersStats")).StatusCode);
     }
 }

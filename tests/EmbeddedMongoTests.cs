@@ -1,9 +1,10 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Net.Http.Json;
 using Landeza.Server.Common.Services.EmbeddedMongo;
 using Landeza.Shared.Data;
 using Landeza.Shared.User;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Landeza.Server.Tests;
 
@@ -21,7 +22,6 @@ public class EmbeddedMongoTests(Mongod mongod)
             await pack.WaitForExitAsync();
         int port = Mongod.FreePort();
 
-        int childId;
         await using (LandezaFactory factory = new(mongod, new()
         {
             ["EmbeddedMongo:Enabled"] = "true",
@@ -37,10 +37,9 @@ public class EmbeddedMongoTests(Mongod mongod)
             Assert.True((await factory.CreateClient().PostAsJsonAsync("/en/PubApi/User/Login", new LoginForm { Username = "embedded", Password = "Secret1pass" })).IsSuccessStatusCode);
 
             Assert.Equal(port, factory.Db.IdentityDb.Database().Client.Settings.Server.Port);
-            childId = factory.Services.GetRequiredService<EmbeddedMongoManager>().ProcessId!.Value;
         }
 
-        Assert.Throws<ArgumentException>(() => Process.GetProcessById(childId));
+        await Assert.ThrowsAnyAsync<SocketException>(() => new TcpClient().ConnectAsync(IPAddress.Loopback, port));
         string logged = string.Join("\n", Directory.GetFiles(Path.Combine(Mongod.RepoRoot, "Landeza.Server", "Logs"), "*.json")
             .SelectMany(f => ReadShared(f)));
         Assert.Contains($"\"MongoMessage\":\"Waiting for connections\",\"MongoAttributes\":\"{{\\\"port\\\":{port}", logged);

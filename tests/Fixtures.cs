@@ -103,10 +103,10 @@ public class LandezaFactory(Mongod mongod, Dictionary<string, string> settings =
         return client;
     }
 
-    public async Task<JwtUser> SignUp(string userName, string password = "Secret1pass")
+    public async Task<JwtUser> SignUp(string userName)
     {
         HttpResponseMessage response = await CreateClient().PostAsJsonAsync("/en/PubApi/User/SignUp",
-            new LoginForm { Username = userName, Password = password });
+            new LoginForm { Username = userName, Password = "Secret1pass" });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return (await response.Content.ReadFromJsonAsync<JwtUser>())!;
     }

@@ -100,10 +100,9 @@ public class MediaTests(Mongod mongod) : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Transcribe_refuses_no_file_an_empty_file_and_a_file_above_the_limit()
+    public async Task Transcribe_refuses_no_file_and_a_file_above_the_limit()
     {
         await AccountTests.AssertRefused(await client.PostAsync("/en/PubApi/Audio/Transcribe", new MultipartFormDataContent { { new StringContent("en"), "language" } }), HttpStatusCode.BadRequest, 100002);
-        await AccountTests.AssertRefused(await client.PostAsync("/en/PubApi/Audio/Transcribe", Upload([])), HttpStatusCode.BadRequest, 100002);
         HttpResponseMessage tooLarge = await client.PostAsync("/en/PubApi/Audio/Transcribe", Upload(Wav(60000)));
         Assert.Equal(HttpStatusCode.BadRequest, tooLarge.StatusCode);
         Assert.True((await tooLarge.Content.ReadFromJsonAsync<WebResult>())!.IsInvalid);

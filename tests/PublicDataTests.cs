@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Reflection;
 using Landeza.Shared;
 using Landeza.Shared.Data;
 
@@ -24,6 +25,8 @@ public class PublicDataTests(Mongod mongod) : IAsyncLifetime
     {
         ViewBuildInfo info = (await factory.CreateClient().GetFromJsonAsync<ViewBuildInfo>("/en/PubApi/Data/BuildInfo"))!;
         Assert.Matches("^[0-9a-f]{40}$", info.Commit);
+        // Under the test runner the entry assembly is this one; the server must carry the same stamp.
+        Assert.Contains(typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>(), a => a.Key == "BuildCommit" && a.Value == info.Commit);
         Assert.True(DateTime.TryParse(info.BuiltAt, out _));
         Assert.False(string.IsNullOrEmpty(info.Version));
     }

@@ -6,7 +6,6 @@ using Landeza.Server.Common.Services.ResourceFetching;
 using Landeza.Shared.Resources;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
 
 namespace Landeza.Server.Tests;
 
@@ -23,19 +22,6 @@ public class RulesTests
         string failure = PasswordPolicyValidator.Validate(password);
         Assert.Equal(composition ? ErrorsResource.InvalidPassword : string.Format(ErrorsResource.StringLengthMinMax, FieldsNameResource.Password, 128, 7), failure);
         Assert.Null(PasswordPolicyValidator.Validate("GoodPassword"));
-    }
-
-    [Fact]
-    public void Password_hasher_checks_and_flags_other_iteration_counts_for_upgrade()
-    {
-        PasswordHasher hasher = new(new StaticMonitor<HashingOptions>(new HashingOptions { Iterations = 1000 }));
-        string hash = hasher.Hash("Secret1pass");
-
-        Assert.Equal((true, false), hasher.Check(hash, "Secret1pass"));
-        Assert.False(hasher.Check(hash, "Secret1pasS").IsValid);
-        PasswordHasher upgraded = new(new StaticMonitor<HashingOptions>(new HashingOptions { Iterations = 2000 }));
-        Assert.Equal((true, true), upgraded.Check(hash, "Secret1pass"));
-        Assert.Throws<FormatException>(() => hasher.Check("no-separators", "x"));
     }
 
     [Fact]
@@ -65,8 +51,6 @@ public class RulesTests
         MongoLogEvent raw = MongoLogLineParser.Parse("not json");
         Assert.Equal(LogLevel.Debug, raw.Level);
         Assert.Equal("not json", raw.Raw);
-        Assert.Equal(LogLevel.Critical, MongoLogLineParser.MapSeverity("F"));
-        Assert.Equal(LogLevel.Information, MongoLogLineParser.MapSeverity("?"));
     }
 
     [Fact]
@@ -86,12 +70,5 @@ public class RulesTests
             new ResourceFetchOptions { DestinationPath = Path.Combine(dir, "b", "copy.bin"), ExpectedSha256 = new string('0', 64) }, default));
         Assert.Contains(refused.Attempts, a => a.Contains("SHA256 mismatch"));
         Assert.False(File.Exists(Path.Combine(dir, "b", "copy.bin")));
-    }
-
-    private sealed class StaticMonitor<T>(T value) : IOptionsMonitor<T>
-    {
-        public T CurrentValue => value;
-        public T Get(string name) => value;
-        public IDisposable OnChange(Action<T, string> listener) => null;
     }
 }

@@ -17,7 +17,6 @@ public class WorkerTests(Mongod mongod) : IAsyncLifetime
     private async Task<T> AfterRestart<T>(Func<LandezaFactory, Task<T>> read, Func<T, bool> done)
     {
         await using LandezaFactory restarted = new(mongod, database: factory.Database);
-        _ = restarted.Services;
         for (int i = 0; ; i++)
         {
             T value = await read(restarted);

@@ -15,11 +15,7 @@ public class DB
     /// <summary>
     /// Wraps an existing database.
     /// </summary>
-    public DB(IMongoDatabase database)
-    {
-        ArgumentNullException.ThrowIfNull(database);
-        _database = database;
-    }
+    public DB(IMongoDatabase database) => _database = database;
 
     /// <summary>
     /// The wrapped driver database.
@@ -47,7 +43,6 @@ public class DB
     /// </summary>
     public Task SaveAsync<T>(T entity, CancellationToken cancellation = default) where T : IEntity
     {
-        ArgumentNullException.ThrowIfNull(entity);
         Prepare(entity);
         return Collection<T>().ReplaceOneAsync(
             IdFilter<T>(entity.ID),
@@ -57,11 +52,10 @@ public class DB
     }
 
     /// <summary>
-    /// Inserts or replaces every entity by id in one bulk write; an empty sequence does nothing.
+    /// Inserts or replaces every entity by id in one bulk write.
     /// </summary>
     public async Task SaveAsync<T>(IEnumerable<T> entities, CancellationToken cancellation = default) where T : IEntity
     {
-        ArgumentNullException.ThrowIfNull(entities);
         var models = new List<WriteModel<T>>();
         foreach (var entity in entities)
         {
@@ -69,7 +63,6 @@ public class DB
             models.Add(new ReplaceOneModel<T>(IdFilter<T>(entity.ID), entity) { IsUpsert = true });
         }
 
-        if (models.Count == 0) return;
         await Collection<T>().BulkWriteAsync(models, cancellationToken: cancellation);
     }
 
@@ -89,10 +82,7 @@ public class DB
     /// Deletes the documents with the given ids.
     /// </summary>
     public Task<DeleteResult> DeleteAsync<T>(IEnumerable<string> ids, CancellationToken cancellation = default) where T : IEntity
-    {
-        ArgumentNullException.ThrowIfNull(ids);
-        return Collection<T>().DeleteManyAsync(Builders<T>.Filter.In("_id", ids), cancellation);
-    }
+        => Collection<T>().DeleteManyAsync(Builders<T>.Filter.In("_id", ids), cancellation);
 
     /// <summary>
     /// Counts every document of <typeparamref name="T"/>.

@@ -11,7 +11,7 @@ namespace MongoDB.Entities;
 public class Find<T> where T : IEntity
 {
     private readonly IMongoCollection<T> _collection;
-    private readonly List<FilterDefinition<T>> _filters = [];
+    private FilterDefinition<T> _filter = Builders<T>.Filter.Empty;
     private ProjectionDefinition<T>? _projection;
 
     internal Find(IMongoCollection<T> collection) => _collection = collection;
@@ -21,8 +21,7 @@ public class Find<T> where T : IEntity
     /// </summary>
     public Find<T> Match(Expression<Func<T, bool>> expression)
     {
-        ArgumentNullException.ThrowIfNull(expression);
-        _filters.Add(Builders<T>.Filter.Where(expression));
+        _filter &= Builders<T>.Filter.Where(expression);
         return this;
     }
 
@@ -31,7 +30,7 @@ public class Find<T> where T : IEntity
     /// </summary>
     public Find<T> MatchID(string? id)
     {
-        _filters.Add(DB.IdFilter<T>(id));
+        _filter &= DB.IdFilter<T>(id);
         return this;
     }
 
@@ -40,7 +39,6 @@ public class Find<T> where T : IEntity
     /// </summary>
     public Find<T> Project(Func<ProjectionDefinitionBuilder<T>, ProjectionDefinition<T>> projection)
     {
-        ArgumentNullException.ThrowIfNull(projection);
         _projection = projection(Builders<T>.Projection);
         return this;
     }
@@ -55,30 +53,17 @@ public class Find<T> where T : IEntity
     /// Returns the first match, or null when there is none.
     /// </summary>
     public async Task<T?> ExecuteFirstAsync(CancellationToken cancellation = default)
-        => await Fluent().Limit(1).FirstOrDefaultAsync(cancellation);
+        => await Fluent().FirstOrDefaultAsync(cancellation);
 
     /// <summary>
     /// Tells whether anything matches.
     /// </summary>
     public Task<bool> ExecuteAnyAsync(CancellationToken cancellation = default)
-        => _collection.Find(Filter())
-            .Project(Builders<T>.Projection.Include("_id"))
-            .Limit(1)
-            .AnyAsync(cancellation);
-
-    /// <summary>
-    /// The combined filter; empty when nothing was matched.
-    /// </summary>
-    internal FilterDefinition<T> Filter() => _filters.Count switch
-    {
-        0 => Builders<T>.Filter.Empty,
-        1 => _filters[0],
-        _ => Builders<T>.Filter.And(_filters)
-    };
+        => _collection.Find(_filter).AnyAsync(cancellation);
 
     private IFindFluent<T, T> Fluent()
     {
-        var find = _collection.Find(Filter());
+        var find = _collection.Find(_filter);
         return _projection is null ? find : find.Project<T>(_projection);
     }
 }

@@ -10,7 +10,7 @@ namespace MongoDB.Entities;
 public class Update<T> where T : IEntity
 {
     private readonly IMongoCollection<T> _collection;
-    private readonly List<FilterDefinition<T>> _filters = [];
+    private FilterDefinition<T> _filter = Builders<T>.Filter.Empty;
     private readonly List<UpdateDefinition<T>> _sets = [];
 
     internal Update(IMongoCollection<T> collection) => _collection = collection;
@@ -20,8 +20,7 @@ public class Update<T> where T : IEntity
     /// </summary>
     public Update<T> Match(Expression<Func<T, bool>> expression)
     {
-        ArgumentNullException.ThrowIfNull(expression);
-        _filters.Add(Builders<T>.Filter.Where(expression));
+        _filter &= Builders<T>.Filter.Where(expression);
         return this;
     }
 
@@ -30,26 +29,13 @@ public class Update<T> where T : IEntity
     /// </summary>
     public Update<T> Modify<TProp>(Expression<Func<T, TProp>> property, TProp value)
     {
-        ArgumentNullException.ThrowIfNull(property);
         _sets.Add(Builders<T>.Update.Set(property, value));
         return this;
     }
 
     /// <summary>
-    /// Applies the update to every match. With nothing to set, the database is not touched and the
-    /// result counts nothing.
+    /// Applies the update to every match.
     /// </summary>
     public Task<UpdateResult> ExecuteAsync(CancellationToken cancellation = default)
-    {
-        if (_sets.Count == 0)
-            return Task.FromResult<UpdateResult>(new UpdateResult.Acknowledged(0, 0, null));
-
-        FilterDefinition<T> filter = _filters.Count switch
-        {
-            0 => Builders<T>.Filter.Empty,
-            1 => _filters[0],
-            _ => Builders<T>.Filter.And(_filters)
-        };
-        return _collection.UpdateManyAsync(filter, Builders<T>.Update.Combine(_sets), cancellationToken: cancellation);
-    }
+        => _collection.UpdateManyAsync(_filter, Builders<T>.Update.Combine(_sets), cancellationToken: cancellation);
 }

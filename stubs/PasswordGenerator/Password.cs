@@ -16,18 +16,12 @@ public class Password
     private readonly string _characters;
     private readonly int _length;
 
-    /// <summary>
-    /// At least one set must be enabled and the length must be positive.
-    /// </summary>
     public Password(bool includeLowercase, bool includeUppercase, bool includeNumeric, bool includeSpecial, int passwordLength)
     {
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(passwordLength);
         _characters = (includeLowercase ? Lowercase : "")
                       + (includeUppercase ? Uppercase : "")
                       + (includeNumeric ? Numeric : "")
                       + (includeSpecial ? Special : "");
-        if (_characters.Length == 0)
-            throw new ArgumentException("At least one character set must be enabled.");
         _length = passwordLength;
     }
 

@@ -17,7 +17,6 @@
 # bytes that runs on until the token limit, so the JSON never closes; with it, such output is
 # short JSON, e.g. {"username":"ab","email":null}.
 
-import os
 import random
 import struct
 import sys
@@ -166,10 +165,6 @@ def pad(n):
 
 
 def main():
-    if len(sys.argv) != 2:
-        sys.stderr.write("usage: make_gguf.py OUT_PATH\n")
-        return 2
-
     rng = random.Random(SEED)
     specs = tensor_specs()
     blobs = [tensor_data(rng, name, dims, kind) for name, dims, kind in specs]
@@ -187,7 +182,6 @@ def main():
     header = b"GGUF" + struct.pack("<IQQ", 3, len(specs), len(kvs))
     head = header + b"".join(kvs) + b"".join(infos)
 
-    os.makedirs(os.path.dirname(os.path.abspath(sys.argv[1])), exist_ok=True)
     with open(sys.argv[1], "wb") as f:
         f.write(head)
         f.write(b"\0" * pad(len(head)))

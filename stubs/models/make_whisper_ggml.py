@@ -13,7 +13,6 @@
 # (at id 220, as in the real one) or whisper.cpp aborts the process. Uses the standard library
 # alone and a fixed seed, so every run writes the same bytes.
 
-import os
 import random
 import struct
 import sys
@@ -131,10 +130,6 @@ def tensor_values(rng, name, count):
 
 
 def main():
-    if len(sys.argv) != 2:
-        sys.stderr.write("usage: make_whisper_ggml.py OUT_PATH\n")
-        return 2
-
     rng = random.Random(SEED)
     out = bytearray()
     out += struct.pack("<I", MAGIC)
@@ -161,7 +156,6 @@ def main():
         out += encoded
         out += struct.pack("<%d%s" % (count, "e" if ttype == F16 else "f"), *tensor_values(rng, name, count))
 
-    os.makedirs(os.path.dirname(os.path.abspath(sys.argv[1])), exist_ok=True)
     with open(sys.argv[1], "wb") as f:
         f.write(out)
     return 0

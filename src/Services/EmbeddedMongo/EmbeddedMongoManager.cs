@@ -39,9 +39,6 @@ public sealed class EmbeddedMongoManager : IHostedService, IDisposable
         _childLogger = childLogger;
     }
 
-    /// <summary>Process id of the running child, or null.</summary>
-    public int? ProcessId => _process is { HasExited: false } ? _process.Id : null;
-
     /// <summary>
     /// Does nothing when disabled. Otherwise provisions, unpacks and starts mongod, and returns
     /// once it accepts connections; throws when it exits first or takes over a minute.
