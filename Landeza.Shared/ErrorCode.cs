@@ -8,6 +8,7 @@ public enum ErrorCode
     Backend_Controller_Data_ClientConfiguration = 101001,
     Backend_Controller_Data_Languages = 101002,
     Backend_Controller_Data_Logs = 101003,
+    Backend_Controller_Data_AllData = 101004,
 
     Backend_Controller_Llm_Extract = 102001,
     Backend_Controller_Llm_Extract_NotEnabled = 102002,

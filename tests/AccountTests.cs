@@ -83,6 +83,9 @@ public class AccountTests(Mongod mongod) : IAsyncLifetime
         Assert.True(await client.GetFromJsonAsync<bool>("/en/PubApi/User/UserNameExists/erin"));
         Assert.False(await client.GetFromJsonAsync<bool>("/en/PubApi/User/UserNameExists/fred"));
         Assert.False(await client.GetFromJsonAsync<bool>("/en/PubApi/User/UserNameExists/nobody"));
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/en/PubApi/User/Update", new UserForm { Username = "Freddy" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Login("Freddy", "Secret1pass")).StatusCode);
     }
 
     [Fact]

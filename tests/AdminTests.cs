@@ -120,6 +120,14 @@ public class AdminTests(Mongod mongod) : IAsyncLifetime
         Assert.Equal(2, backup.RootElement.GetProperty("users").GetArrayLength());
         Assert.Equal(2, backup.RootElement.GetProperty("userPolicies").GetArrayLength());
         Assert.True(backup.RootElement.GetProperty("languages").GetArrayLength() >= 24);
+
+        // A database that fails is answered as an error, not as an empty backup.
+        var (own, port) = await Mongod.Start(Path.Combine(Mongod.RepoRoot, "stubs", "mongod", "mongod.js"));
+        await using LandezaFactory failing = new(mongod, new() { ["MongoSettings:ConnectionString"] = $"mongodb://127.0.0.1:{port}/?serverSelectionTimeoutMS=500" });
+        HttpClient failingAdmin = failing.ClientWith((await failing.SignUp("admin")).Token);
+        Assert.Equal(HttpStatusCode.OK, (await failingAdmin.GetAsync("/en/PubApi/Data/AllData")).StatusCode);
+        own.Kill(true);
+        await AccountTests.AssertRefused(await failingAdmin.GetAsync("/en/PubApi/Data/AllData"), HttpStatusCode.BadRequest, 101004);
     }
 
     [Fact]

@@ -36,6 +36,11 @@ public class RulesTests
         Assert.Contains("integer ::=", gbnf);
         Assert.DoesNotContain("boolean ::=", gbnf);
         Assert.Throws<NotSupportedException>(() => JsonSchemaToGbnf.Convert(JsonNode.Parse("[]")!));
+
+        string defs = JsonSchemaToGbnf.Convert(JsonNode.Parse("""
+            {"type":"object","properties":{"kind":{"$ref":"#/$defs/Kind"}},"$defs":{"Kind":{"enum":["a","b"]}}}
+            """)!);
+        Assert.Contains("( \"\\\"a\\\"\" | \"\\\"b\\\"\" )", defs);
     }
 
     [Fact]

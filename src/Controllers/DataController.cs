@@ -171,11 +171,9 @@ public class DataController : ControllerBase
         }
         catch (Exception ex)
         {
-            // On failure the error is logged and the caller still gets 200 with an empty list.
             logger.LogError(ex, $"GET {nameof(DataController)}.{nameof(Logs)}()");
+            return BadRequest(new WebResult().Invalidate(ErrUtility.ToCodedError(ErrorCode.Backend_Controller_Data_Logs, "Something went wrong on the server. Try again later."), 400, ex));
         }
-
-        return Ok(new List<Models.Data.collanonquick>());
     }
 
     [HttpGet]
@@ -198,14 +196,7 @@ public class DataController : ControllerBase
         catch (Exception ex)
         {
             logger.LogError(ex, $"GET {nameof(DataController)}.{nameof(AllData)}()");
-
-            // On failure an empty AllData is still sent as a 200 download with the same name, so
-            // the caller cannot tell it from a real backup by status alone.
-            return File(
-                Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new Models.Data.AllData(), LandezaJson.Indented)),
-                "application/json",
-                $"{appConfiguration.CurrentValue.BrandName}-backup-{DateTime.Now:dd-MM-yyyy}"
-            );
+            return BadRequest(new WebResult().Invalidate(ErrUtility.ToCodedError(ErrorCode.Backend_Controller_Data_AllData, "Something went wrong on the server. Try again later."), 400, ex));
         }
     }
 

@@ -100,10 +100,9 @@ public class DbColl
     #region Delete
 
     /// <summary>
-    /// The string id is cast to a filter definition, which the driver treats as a raw filter
-    /// document, not as an id match.
+    /// Deletes the entity with this id.
     /// </summary>
-    public Task<DeleteResult> DeleteAsync<T>(string id, CancellationToken cancellation = default) where T : IEntity => DbFor<T>().DeleteAsync<T>((FilterDefinition<T>)id, cancellation);
+    public Task<DeleteResult> DeleteAsync<T>(string id, CancellationToken cancellation = default) where T : IEntity => DbFor<T>().DeleteAsync<T>([id], cancellation);
 
     public Task<DeleteResult> DeleteAsync<T>(Expression<System.Func<T, bool>> expression, CancellationToken cancellation = default) where T : IEntity => DbFor<T>().DeleteAsync(expression, cancellation);
 

@@ -79,9 +79,8 @@ public static class JsonSchemaToGbnf
                     throw new NotSupportedException($"Unresolved $ref: {refPath}");
                 var resolved = "def-" + Sanitize(refName);
                 defRules[refName] = resolved;
-                // Definitions are resolved with ObjectShape, so enum, anyOf or nullability inside
-                // a $defs entry are not applied.
-                rules.Add($"{resolved} ::= {ObjectShape(target)}");
+                // Definitions are resolved like any node, so enum, anyOf and nullability apply.
+                rules.Add($"{resolved} ::= {NodeShape(target)}");
                 return resolved;
             }
 
@@ -127,9 +126,9 @@ public static class JsonSchemaToGbnf
 
                     case "object":
                     {
-                        // An object without properties accepts any JSON value, not just objects.
+                        // An object without properties accepts any JSON object.
                         if (o["properties"] is not JsonObject props || props.Count == 0)
-                            return UseTerminal("value");
+                            return UseTerminal("object");
                         var sb = new StringBuilder("\"{\" ws");
                         bool first = true;
                         // Every declared property becomes required and fixed in declaration order;

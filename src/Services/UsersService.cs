@@ -194,6 +194,8 @@ public class UsersService(
                     return result.Invalidate(ErrUtility.ToCodedError(109008, _localizer["Email '{0}' already taken.", userForm.Email]));
                 }
             }
+            // Normalize username
+            userForm.Username = userForm.Username.ToLower();
             // Check if username already taken
             if (userForm.Username != currentUser.UserName)
             {
@@ -631,6 +633,7 @@ public class UsersService(
             bool usernameExists = false;
             if (passwordRecoveryForm.IsEmailDisabled)
             {
+                passwordRecoveryForm.Username = passwordRecoveryForm.Username?.ToLower();
                 if (!await _db.Users.Match(u => u.UserName == passwordRecoveryForm.Username && u.DeletionDate == null).ExecuteAnyAsync(ct))
                 {
                     return result.Invalidate(ErrUtility.ToCodedError(109030, _localizer["Username '{0}' not found.", passwordRecoveryForm.Username]), 404);
@@ -885,7 +888,7 @@ public class UsersService(
                 User user = await _db.Users.MatchID(userId).ExecuteFirstAsync(ct);
 
                 userPolicy = new UserPolicy() { ID = userId, LatestPolicies = user.Policies };
-                userPolicy.SetPolicy(PolicyDefaults.User(_appPolicyDefaults));
+                userPolicy.SetPolicy(user.Policies.Contains("isAdmin") ? PolicyDefaults.Admin(_appPolicyDefaults) : PolicyDefaults.User(_appPolicyDefaults));
                 await _db.SaveAsync(userPolicy, ct);
             }
 

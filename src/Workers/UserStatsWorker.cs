@@ -27,16 +27,16 @@ namespace Landeza.Server.Common.Workers
         //-----------------------------------------------------------
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
-            try
+            DateTime lastWorkDate = DateTime.UtcNow;
+            bool isFirstRun = true;
+            while (!stoppingToken.IsCancellationRequested)
             {
-                DateTime lastWorkDate = DateTime.UtcNow;
-                bool isFirstRun = true;
-                while (!stoppingToken.IsCancellationRequested)
+                try
                 {
                     _logger.LogDebug("[{0}] Last work done {1}m ago", "UserStatsWorker", Math.Round((DateTime.UtcNow - lastWorkDate).TotalMinutes, 2));
                     // The first pass runs at once. Later passes wait 48 hours after the previous
                     // one, so runs drift by each pass's duration. Cancelling the delay throws into
-                    // the outer catch.
+                    // the catch below.
                     if (!isFirstRun)
                         await Task.Delay(TimeSpan.FromHours(48), stoppingToken);
                     isFirstRun = false;
@@ -129,13 +129,14 @@ namespace Landeza.Server.Common.Workers
                         groupsGuids = null;
                     }
                 }
-            }
-            catch (Exception exc)
-            {
-                // Any exception here, cancellation included, ends the loop for good. No later pass
-                // runs.
-                _logger.LogError(exc, "UserStatsWorker.ExecuteAsync()");
-                await StopAsync(stoppingToken);
+                catch (Exception exc)
+                {
+                    // A failed pass is logged and the next one still runs; only cancellation ends
+                    // the loop.
+                    _logger.LogError(exc, "UserStatsWorker.ExecuteAsync()");
+                    if (stoppingToken.IsCancellationRequested)
+                        await StopAsync(stoppingToken);
+                }
             }
         }
 
