@@ -86,7 +86,7 @@ string[] languages = app.Services.GetRequiredService<IOptions<AppConfiguration>>
 app.UseRequestLocalization(options =>
 {
     options.SetDefaultCulture(languages[0]).AddSupportedCultures(languages).AddSupportedUICultures(languages);
-    options.RequestCultureProviders.Insert(0, new RouteDataRequestCultureProvider1 { IndexOfCulture = 1 });
+    options.RequestCultureProviders.Insert(0, new PathSegmentRequestCultureProvider { IndexOfCulture = 1 });
 });
 app.UseSwagger();
 if (app.Environment.IsDevelopment()) app.UseSwaggerUI();

@@ -156,7 +156,7 @@ public class DataController : ControllerBase
         try
         {
             // maxNumber is passed through unchanged; null is handed to the data service as is.
-            List<Models.Data.collanonquick> dbLogs = await dataService.GetLogs(maxNumber, cancellationToken);
+            List<Models.Data.DbLog> dbLogs = await dataService.GetLogs(maxNumber, cancellationToken);
             List<ViewLog> viewLogs = dbLogs.Select(dbLog => new ViewLog
             {
                 Id = dbLog.ID!,

@@ -157,7 +157,7 @@ public class UserController : ControllerBase
 	
 	[HttpPost("/{culture}/PubApi/User/Update")]
 	[Authorize(Policy = "isUser")]
-	public async Task<IActionResult> UpdateUser(UserForm userEmailForm, CancellationToken ct = default)
+	public async Task<IActionResult> UpdateUser(UserForm userForm, CancellationToken ct = default)
 	{
 		var result = new WebResult();
 		if (!ModelState.IsValid)
@@ -166,7 +166,7 @@ public class UserController : ControllerBase
 		try
 		{
 			// The user id comes from the token, so a form cannot update another account.
-			result = await _usersService.UpdateUserAsync(userEmailForm, User.GetUserId(), ct);
+			result = await _usersService.UpdateUserAsync(userForm, User.GetUserId(), ct);
 			if (result.IsInvalid)
 				return StatusCode(result.StatusCode, result);
 

@@ -11,25 +11,25 @@ namespace Landeza.Server.Common.Json
 {
     public partial class ServerJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext, global::System.Text.Json.Serialization.Metadata.IJsonTypeInfoResolver
     {
-        private global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::Landeza.Server.Common.Models.Data.collanonquick> Create_collanonquick(global::System.Text.Json.JsonSerializerOptions options)
+        private global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::Landeza.Server.Common.Models.Data.DbLog> Create_DbLog(global::System.Text.Json.JsonSerializerOptions options)
         {
-            if (!TryGetTypeInfoForRuntimeCustomConverter<global::Landeza.Server.Common.Models.Data.collanonquick>(options, out global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::Landeza.Server.Common.Models.Data.collanonquick> jsonTypeInfo))
+            if (!TryGetTypeInfoForRuntimeCustomConverter<global::Landeza.Server.Common.Models.Data.DbLog>(options, out global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::Landeza.Server.Common.Models.Data.DbLog> jsonTypeInfo))
             {
-                global::System.Text.Json.Serialization.Metadata.JsonObjectInfoValues<global::Landeza.Server.Common.Models.Data.collanonquick> objectInfo = new global::System.Text.Json.Serialization.Metadata.JsonObjectInfoValues<global::Landeza.Server.Common.Models.Data.collanonquick>
+                global::System.Text.Json.Serialization.Metadata.JsonObjectInfoValues<global::Landeza.Server.Common.Models.Data.DbLog> objectInfo = new global::System.Text.Json.Serialization.Metadata.JsonObjectInfoValues<global::Landeza.Server.Common.Models.Data.DbLog>
                 {
-                    ObjectCreator = static () => new global::Landeza.Server.Common.Models.Data.collanonquick(),
-                    PropertyMetadataInitializer = _ => collanonquickPropInit(options),
-                    ConstructorAttributeProviderFactory = static () => typeof(global::Landeza.Server.Common.Models.Data.collanonquick).GetConstructor(global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, global::System.Array.Empty<global::System.Type>(), modifiers: null),
+                    ObjectCreator = static () => new global::Landeza.Server.Common.Models.Data.DbLog(),
+                    PropertyMetadataInitializer = _ => DbLogPropInit(options),
+                    ConstructorAttributeProviderFactory = static () => typeof(global::Landeza.Server.Common.Models.Data.DbLog).GetConstructor(global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, global::System.Array.Empty<global::System.Type>(), modifiers: null),
                 };
 
-                jsonTypeInfo = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreateObjectInfo<global::Landeza.Server.Common.Models.Data.collanonquick>(options, objectInfo);
+                jsonTypeInfo = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreateObjectInfo<global::Landeza.Server.Common.Models.Data.DbLog>(options, objectInfo);
                 jsonTypeInfo.NumberHandling = null;
             }
 
             jsonTypeInfo.OriginatingResolver = this;
             return jsonTypeInfo;
         }
-        private static global::System.Text.Json.Serialization.Metadata.JsonPropertyInfo[] collanonquickPropInit(global::System.Text.Json.JsonSerializerOptions options)
+        private static global::System.Text.Json.Serialization.Metadata.JsonPropertyInfo[] DbLogPropInit(global::System.Text.Json.JsonSerializerOptions options)
         {
             var properties = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfo[6];
 
@@ -38,17 +38,17 @@ namespace Landeza.Server.Common.Json
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::Landeza.Server.Common.Models.Data.collanonquick),
+                DeclaringType = typeof(global::Landeza.Server.Common.Models.Data.DbLog),
                 Converter = null,
-                Getter = static obj => ((global::Landeza.Server.Common.Models.Data.collanonquick)obj).Timestamp,
-                Setter = static (obj, value) => ((global::Landeza.Server.Common.Models.Data.collanonquick)obj).Timestamp = value,
+                Getter = static obj => ((global::Landeza.Server.Common.Models.Data.DbLog)obj).Timestamp,
+                Setter = static (obj, value) => ((global::Landeza.Server.Common.Models.Data.DbLog)obj).Timestamp = value,
                 IgnoreCondition = null,
                 HasJsonInclude = false,
                 IsExtensionData = false,
                 NumberHandling = null,
                 PropertyName = "Timestamp",
                 JsonPropertyName = null,
-                AttributeProviderFactory = static () => typeof(global::Landeza.Server.Common.Models.Data.collanonquick).GetProperty("Timestamp", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, typeof(global::System.DateTime), global::System.Array.Empty<global::System.Type>(), modifiers: null),
+                AttributeProviderFactory = static () => typeof(global::Landeza.Server.Common.Models.Data.DbLog).GetProperty("Timestamp", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, typeof(global::System.DateTime), global::System.Array.Empty<global::System.Type>(), modifiers: null),
             };
 
             properties[0] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<global::System.DateTime>(options, info0);
@@ -58,17 +58,17 @@ namespace Landeza.Server.Common.Json
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::Landeza.Server.Common.Models.Data.collanonquick),
+                DeclaringType = typeof(global::Landeza.Server.Common.Models.Data.DbLog),
                 Converter = null,
-                Getter = static obj => ((global::Landeza.Server.Common.Models.Data.collanonquick)obj).Level,
-                Setter = static (obj, value) => ((global::Landeza.Server.Common.Models.Data.collanonquick)obj).Level = value,
+                Getter = static obj => ((global::Landeza.Server.Common.Models.Data.DbLog)obj).Level,
+                Setter = static (obj, value) => ((global::Landeza.Server.Common.Models.Data.DbLog)obj).Level = value,
                 IgnoreCondition = null,
                 HasJsonInclude = false,
                 IsExtensionData = false,
                 NumberHandling = null,
                 PropertyName = "Level",
                 JsonPropertyName = null,
-                AttributeProviderFactory = static () => typeof(global::Landeza.Server.Common.Models.Data.collanonquick).GetProperty("Level", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, typeof(string), global::System.Array.Empty<global::System.Type>(), modifiers: null),
+                AttributeProviderFactory = static () => typeof(global::Landeza.Server.Common.Models.Data.DbLog).GetProperty("Level", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, typeof(string), global::System.Array.Empty<global::System.Type>(), modifiers: null),
             };
 
             properties[1] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<string>(options, info1);
@@ -78,17 +78,17 @@ namespace Landeza.Server.Common.Json
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::Landeza.Server.Common.Models.Data.collanonquick),
+                DeclaringType = typeof(global::Landeza.Server.Common.Models.Data.DbLog),
                 Converter = null,
-                Getter = static obj => ((global::Landeza.Server.Common.Models.Data.collanonquick)obj).RenderedMessage,
-                Setter = static (obj, value) => ((global::Landeza.Server.Common.Models.Data.collanonquick)obj).RenderedMessage = value,
+                Getter = static obj => ((global::Landeza.Server.Common.Models.Data.DbLog)obj).RenderedMessage,
+                Setter = static (obj, value) => ((global::Landeza.Server.Common.Models.Data.DbLog)obj).RenderedMessage = value,
                 IgnoreCondition = null,
                 HasJsonInclude = false,
                 IsExtensionData = false,
                 NumberHandling = null,
                 PropertyName = "RenderedMessage",
                 JsonPropertyName = null,
-                AttributeProviderFactory = static () => typeof(global::Landeza.Server.Common.Models.Data.collanonquick).GetProperty("RenderedMessage", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, typeof(string), global::System.Array.Empty<global::System.Type>(), modifiers: null),
+                AttributeProviderFactory = static () => typeof(global::Landeza.Server.Common.Models.Data.DbLog).GetProperty("RenderedMessage", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, typeof(string), global::System.Array.Empty<global::System.Type>(), modifiers: null),
             };
 
             properties[2] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<string>(options, info2);
@@ -98,17 +98,17 @@ namespace Landeza.Server.Common.Json
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::Landeza.Server.Common.Models.Data.collanonquick),
+                DeclaringType = typeof(global::Landeza.Server.Common.Models.Data.DbLog),
                 Converter = null,
-                Getter = static obj => ((global::Landeza.Server.Common.Models.Data.collanonquick)obj).Properties,
-                Setter = static (obj, value) => ((global::Landeza.Server.Common.Models.Data.collanonquick)obj).Properties = value,
+                Getter = static obj => ((global::Landeza.Server.Common.Models.Data.DbLog)obj).Properties,
+                Setter = static (obj, value) => ((global::Landeza.Server.Common.Models.Data.DbLog)obj).Properties = value,
                 IgnoreCondition = null,
                 HasJsonInclude = false,
                 IsExtensionData = false,
                 NumberHandling = null,
                 PropertyName = "Properties",
                 JsonPropertyName = null,
-                AttributeProviderFactory = static () => typeof(global::Landeza.Server.Common.Models.Data.collanonquick).GetProperty("Properties", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, typeof(global::Landeza.Server.Common.Models.Data.DbLogProperties), global::System.Array.Empty<global::System.Type>(), modifiers: null),
+                AttributeProviderFactory = static () => typeof(global::Landeza.Server.Common.Models.Data.DbLog).GetProperty("Properties", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, typeof(global::Landeza.Server.Common.Models.Data.DbLogProperties), global::System.Array.Empty<global::System.Type>(), modifiers: null),
             };
 
             properties[3] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<global::Landeza.Server.Common.Models.Data.DbLogProperties>(options, info3);
@@ -118,17 +118,17 @@ namespace Landeza.Server.Common.Json
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::Landeza.Server.Common.Models.Data.collanonquick),
+                DeclaringType = typeof(global::Landeza.Server.Common.Models.Data.DbLog),
                 Converter = null,
-                Getter = static obj => ((global::Landeza.Server.Common.Models.Data.collanonquick)obj).Exception,
-                Setter = static (obj, value) => ((global::Landeza.Server.Common.Models.Data.collanonquick)obj).Exception = value,
+                Getter = static obj => ((global::Landeza.Server.Common.Models.Data.DbLog)obj).Exception,
+                Setter = static (obj, value) => ((global::Landeza.Server.Common.Models.Data.DbLog)obj).Exception = value,
                 IgnoreCondition = null,
                 HasJsonInclude = false,
                 IsExtensionData = false,
                 NumberHandling = null,
                 PropertyName = "Exception",
                 JsonPropertyName = null,
-                AttributeProviderFactory = static () => typeof(global::Landeza.Server.Common.Models.Data.collanonquick).GetProperty("Exception", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, typeof(string), global::System.Array.Empty<global::System.Type>(), modifiers: null),
+                AttributeProviderFactory = static () => typeof(global::Landeza.Server.Common.Models.Data.DbLog).GetProperty("Exception", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, typeof(string), global::System.Array.Empty<global::System.Type>(), modifiers: null),
             };
 
             properties[4] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<string>(options, info4);

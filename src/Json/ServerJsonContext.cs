@@ -25,7 +25,7 @@ namespace Landeza.Server.Common.Json
 
     [JsonSerializable(typeof(AllData))]
     [JsonSerializable(typeof(List<User>))]
-    [JsonSerializable(typeof(List<collanonquick>))]
+    [JsonSerializable(typeof(List<DbLog>))]
     [JsonSerializable(typeof(IEnumerable<LanguagesRow>))]
 
 

@@ -155,9 +155,9 @@ namespace Landeza.Server.Common.Resources {
             }
         }
         
-        public static string PasswordRecopeveryEmailTemplate {
+        public static string PasswordRecoveryEmailTemplate {
             get {
-                return ResourceManager.GetString("PasswordRecopeveryEmailTemplate", resourceCulture);
+                return ResourceManager.GetString("PasswordRecoveryEmailTemplate", resourceCulture);
             }
         }
         

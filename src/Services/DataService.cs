@@ -24,7 +24,7 @@ namespace Landeza.Server.Common.Services
         /// time, so reading stops only after twice the limit, e.g. 200 for 100, before sorting by
         /// timestamp.
         /// </summary>
-        public async ValueTask<List<collanonquick>> GetLogs(int? maxNumber, CancellationToken cancellationToken)
+        public async ValueTask<List<DbLog>> GetLogs(int? maxNumber, CancellationToken cancellationToken)
         {
             var limit = maxNumber ?? 1_000;
             var logsDir = Path.Combine(env.ContentRootPath, "Logs");
@@ -37,7 +37,7 @@ namespace Landeza.Server.Common.Services
                 .OrderByDescending(f => f.LastWriteTimeUtc)
                 .ToList();
 
-            var entries = new List<collanonquick>(limit);
+            var entries = new List<DbLog>(limit);
 
             foreach (var file in compactFiles)
             {
@@ -68,7 +68,7 @@ namespace Landeza.Server.Common.Services
                 .ToList();
         }
 
-        private static collanonquick? ParseCompactJsonLine(string line)
+        private static DbLog? ParseCompactJsonLine(string line)
         {
             if (string.IsNullOrWhiteSpace(line))
                 return null;
@@ -78,7 +78,7 @@ namespace Landeza.Server.Common.Services
                 using var doc = JsonDocument.Parse(line);
                 var root = doc.RootElement;
 
-                return new collanonquick
+                return new DbLog
                 {
                     Timestamp = root.TryGetProperty("@t", out var t) && t.TryGetDateTime(out var dt) ? dt : DateTime.MinValue,
                     Level = root.TryGetProperty("@l", out var l) ? l.GetString() : "Information",

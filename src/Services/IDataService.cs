@@ -14,9 +14,9 @@ namespace Landeza.Server.Common.Services
     {
         public Task<List<Language>> GetLanguages(CancellationToken cancellationToken);
         /// <summary>
-        /// A null maxNumber leaves the count unbounded; the type collanonquick is used as named.
+        /// A null maxNumber leaves the count unbounded.
         /// </summary>
-        public ValueTask<List<collanonquick>> GetLogs(int? maxNumber, CancellationToken cancellationToken);
+        public ValueTask<List<DbLog>> GetLogs(int? maxNumber, CancellationToken cancellationToken);
         /// <summary>
         /// Returns everything in one call as a ValueTask, so an implementation may complete
         /// synchronously without allocating a Task.

@@ -2,7 +2,7 @@ namespace Landeza.Server.Common.Services
 {
     /// <summary>
     /// Fan-out port for per-user activity counting. Composition root registers implementations
-    /// for every feature that wants to contribute; <c>UsersServiceImpl</c> sums across all of
+    /// for every feature that wants to contribute; <c>UserStatsWorker</c> sums across all of
     /// them per (user, transmitter group) when computing the dashboard stats panel.
     /// </summary>
     public interface IUserActivityCounter

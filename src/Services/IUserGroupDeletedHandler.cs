@@ -1,7 +1,7 @@
 namespace Landeza.Server.Common.Services
 {
     /// <summary>
-    /// Fan-out port for user-group deletions. <c>UsersServiceImpl.DeleteUserGroupAsync</c>
+    /// Fan-out port for user-group deletions. <c>UsersService.DeleteUserGroupAsync</c>
     /// emits one call per registered implementation after the DB delete succeeds; downstreams that
     /// hold group references (e.g. <c>Landeza.Air</c>'s <c>SoundSchedule</c>s) implement this to
     /// clean those references up. Transmitter's local transport reach removal is already handled

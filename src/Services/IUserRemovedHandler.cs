@@ -1,7 +1,7 @@
 namespace Landeza.Server.Common.Services
 {
     /// <summary>
-    /// Fan-out port for ban/removal. UsersServiceImpl calls each registered handler after the
+    /// Fan-out port for ban/removal. UsersService calls each registered handler after the
     /// built-in (in-service) cleanup completes. Downstreams register their own implementations
     /// to flip their <c>User.IsBanned</c> flag, sweep their collections, etc. Best-effort:
     /// handler exceptions are logged and swallowed so a missing downstream view doesn't break

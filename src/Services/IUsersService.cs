@@ -27,7 +27,7 @@ namespace Landeza.Server.Common.Services
         /// </summary>
         ValueTask<bool> UserIdExists(string userId, CancellationToken ct = default);
         Task<List<ViewUserGroup>> GetUserGroupsAsync(string userId, CancellationToken ct = default);
-        /// <summary>Per-user feature limits (Task (a)'s "output" half). The mirror of
+        /// <summary>Per-user feature limits. The mirror of
         /// <see cref="GetUserGroupsAsync"/> — same userId-only access pattern. Caller decides
         /// what to do when the user has no policy doc (typically: 401).</summary>
         Task<ViewUserPolicy?> GetUserPoliciesAsync(string userId, CancellationToken ct = default);
@@ -51,7 +51,7 @@ namespace Landeza.Server.Common.Services
         /// </summary>
         Task RegisterIP(string IP, string occurrenceType, string userId, string userName, CancellationToken ct = default);
         Task<WebResult> UserIsAdminAsync(string userId, CancellationToken ct = default);
-        Task<WebResult> UpdateUserAsync(UserForm userEmailForm, string userId, CancellationToken ct = default);
+        Task<WebResult> UpdateUserAsync(UserForm userForm, string userId, CancellationToken ct = default);
         Task<WebResult> UpdateUserPasswordAsync(UserPasswordForm userPasswordForm, string userId, CancellationToken ct = default);
         Task<WebResult> GetUserAsync(string userId, CancellationToken ct = default);
         /// <summary>

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Localization;
 
 namespace Landeza.Server.Common.Services;
 
-public class RouteDataRequestCultureProvider1 : RequestCultureProvider
+public class PathSegmentRequestCultureProvider : RequestCultureProvider
 {
     /// <summary>
     /// Index into the path split on '/'; index 0 is the empty text before the leading slash, so

@@ -7,7 +7,7 @@ namespace Landeza.Server.Common.Models.Data;
 /// Log document; extra elements are ignored so fields not declared here do not break reading.
 /// </summary>
 [BsonIgnoreExtraElements]
-public class collanonquick : Entity
+public class DbLog : Entity
 {
     public DateTime Timestamp { get; set; }
     public string Level { get; set; }
