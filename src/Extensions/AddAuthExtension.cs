@@ -8,9 +8,6 @@ using System.Text;
 
 namespace Landeza.Server.Common.Extensions;
 
-
-
-
 /// <summary>
 /// Registers JWT bearer sign-in whose issuer, audience and signing key come from the "Jwt"
 /// configuration section.

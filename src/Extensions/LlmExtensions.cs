@@ -13,9 +13,6 @@ using System.IO;
 
 namespace Landeza.Server.Common.Extensions;
 
-
-
-
 /// <summary>
 /// Without a "Llm" section, extraction is wired to a disabled service and no model is loaded.
 /// </summary>
@@ -26,8 +23,6 @@ public static class LlmExtensions
         var section = configuration.GetSection("Llm");
         if (!section.Exists())
         {
-
-
             services.AddSingleton<ILlmExtractionService, DisabledLlmExtractionService>();
             return services;
         }
@@ -51,7 +46,6 @@ public static class LlmExtensions
     private static LlmModel BuildLlmModel(IServiceProvider sp)
     {
         var bootstrapper = sp.GetRequiredService<LlmModelBootstrapper>();
-
 
         var opt = sp.GetRequiredService<IOptions<LlmOptions>>().Value;
         var logger = sp.GetRequiredService<ILogger<LlmModel>>();

@@ -12,7 +12,6 @@ public class LlmOptions
     public string ModelFile { get; set; } = null!;
     public string ModelDir { get; set; } = null!;
 
-
     /// <summary>
     /// Optional explicit path; ModelPath on the bootstrapper is what the model load actually uses.
     /// </summary>

@@ -12,9 +12,6 @@ using Whisper.net.LibraryLoader;
 
 namespace Landeza.Server.Common.Extensions;
 
-
-
-
 /// <summary>
 /// Without a "Whisper" section, transcription is wired to a disabled service and no model is
 /// loaded.
@@ -26,12 +23,6 @@ public static class WhisperExtensions
         var section = configuration.GetSection("Whisper");
         if (!section.Exists())
         {
-
-
-
-
-
-
             services.AddSingleton<ITranscriptionService, DisabledTranscriptionService>();
             return services;
         }
@@ -41,8 +32,6 @@ public static class WhisperExtensions
         if (!System.Runtime.Intrinsics.X86.X86Base.IsSupported
             || System.Runtime.Intrinsics.X86.Avx2.IsSupported)
         {
-
-
             Whisper.net.LibraryLoader.RuntimeOptions.RuntimeLibraryOrder = new List<RuntimeLibrary>
             {
                 RuntimeLibrary.Cuda,
@@ -55,8 +44,6 @@ public static class WhisperExtensions
         }
         else
         {
-
-
             Whisper.net.LibraryLoader.RuntimeOptions.RuntimeLibraryOrder = new List<RuntimeLibrary>
             {
                 RuntimeLibrary.CpuNoAvx

@@ -10,7 +10,6 @@ public class WhisperOptions
     public string Model { get; set; } = null!;
     public string ModelDir { get; set; } = null!;
 
-
     public string? ModelPath { get; set; }
     public int MaxConcurrent { get; set; }
     /// <summary>

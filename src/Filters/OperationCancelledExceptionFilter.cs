@@ -1,12 +1,9 @@
-    using System;
+using System;
 using Serilog;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 
 namespace Landeza.Server.Common.Filters;
-
-
-
 
 /// <summary>
 /// Turns a cancelled request into a 400 reply with a coded error instead of an unhandled exception.

@@ -36,11 +36,10 @@ namespace Landeza.Server.Common.Services
                 Settings= userSettings,
             };
 
-            // These are the ClaimTypes.UserData and ClaimTypes.Name URIs written out.
             var claims = new List<Claim>
             {
-                new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/userdata",user.ID),
-                new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name",user.UserName),
+                new Claim(ClaimTypes.UserData,user.ID),
+                new Claim(ClaimTypes.Name,user.UserName),
             };
             // bool.ToString gives "True", so claims carry "true" or "false" in lowercase.
             claims.Add(new("isUser", ($"{user.Policies.Contains("isUser")}").ToLower()));

@@ -124,7 +124,7 @@ public class JwtEvents : JwtBearerEvents
     {
         // Only this userdata claim is treated as the user id; tokens without it skip the ban check
         // entirely.
-        var userId = context.Principal?.FindFirst("http://schemas.microsoft.com/ws/2008/06/identity/claims/userdata")?.Value;
+        var userId = context.Principal?.FindFirst(ClaimTypes.UserData)?.Value;
         if (string.IsNullOrEmpty(userId)) return;
 
         var services = context.HttpContext.RequestServices;

@@ -8,7 +8,6 @@ public class OSHelper
         Platform = GetOS();
     }
 
-
     /// <summary>
     /// Any non-Windows host is treated as Linux and identified from os-release.
     /// </summary>

@@ -267,9 +267,7 @@ public class UsersService(
                 return result.Invalidate(ErrUtility.ToCodedError(109014, _localizer["Username '{0}' not found.", userId]));
             }
 
-            (bool, bool) result1 = _passwordHasher.Check(user.HashedPassword, userPasswordForm.OldPassword);
-            bool checkResult = result1.Item1;
-            if (!checkResult)
+            if (!_passwordHasher.Check(user.HashedPassword, userPasswordForm.OldPassword).IsValid)
             {
                 return result.Invalidate(ErrUtility.ToCodedError(109015, _localizer["Wrong password."]));
             }
@@ -648,13 +646,11 @@ public class UsersService(
             User? user = null;
             if (usernameExists)
             {
-                User user1 = await _db.Users.Match(u => u.UserName == passwordRecoveryForm.Username).ExecuteFirstAsync(ct);
-                user = user1;
+                user = await _db.Users.Match(u => u.UserName == passwordRecoveryForm.Username).ExecuteFirstAsync(ct);
             }
             else
             {
-                User user2 = await _db.Users.Match(u => u.Email == passwordRecoveryForm.Email).ExecuteFirstAsync(ct);
-                user = user2;
+                user = await _db.Users.Match(u => u.Email == passwordRecoveryForm.Email).ExecuteFirstAsync(ct);
             }
 
             // Check if set
@@ -755,7 +751,7 @@ public class UsersService(
             message.Subject = _localizer["{0} - Password recovery link", _appConfiguration.CurrentValue.BrandName];
             message.Body = new TextPart("html")
             {
-                Text = string.Format(_localizer["PasswordRecopeveryEmailTemplate"], user.UserName,
+                Text = string.Format(_localizer["PasswordRecoveryEmailTemplate"], user.UserName,
                        _appConfiguration.CurrentValue.FrontendBaseAddress + "/password-recovery?rc=" + emailRecovery.RecoveryCode,
                        _appConfiguration.CurrentValue.BrandName)
             };
